@@ -36,7 +36,7 @@ internal class Ponte
         {
             case "/oi": return new { app = "resenha", a = Programa.VERSAO, nova = Programa.VersaoNova };
             case "/baixar-nova": // abre a pagina do site no navegador de fora, como qualquer link
-                try { System.Diagnostics.Process.Start("https://site.example/"); } catch { }
+                try { System.Diagnostics.Process.Start(Programa.SITE); } catch { }
                 return new { ok = true };
             case "/janelas": return new { janelas = Janelas.Listar() };
             case "/estado": return Tx.Estado();

@@ -18,7 +18,7 @@ using Microsoft.Web.WebView2.WinForms;
 internal static class Programa
 {
     public const string VERSAO = "1.0.2";
-    public const string SITE = "https://site.example/";
+    public static string SITE = "https://site.example/";
     public static readonly string Pasta = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Resenha");
     public static string PastaApp;
     public static string Perfil = "";
@@ -45,6 +45,7 @@ internal static class Programa
     {
         try { Nat.SetProcessDPIAware(); } catch { }
         Perfil = Environment.GetEnvironmentVariable("RESENHA_PERFIL") ?? "";
+        SITE = Environment.GetEnvironmentVariable("RESENHA_SITE") ?? SITE;
         bool primeiro;
         Mutex mx = new Mutex(true, "Resenha_App_UmSo" + Perfil, out primeiro);
         if (!primeiro)

@@ -74,6 +74,10 @@ partial class SomDaJanela
         [PreserveSig] int ActivateCompleted(IActivateAudioInterfaceAsyncOperation op);
     }
 
+    [ComImport, Guid("94EA2B94-E9CC-49E0-C0FF-EE64CA8F5B90"),
+     InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    interface IAgileObject { }
+
     [ComVisible(true)]
     class Pronto : IActivateAudioInterfaceCompletionHandler, IAgileObject
     {
@@ -435,6 +439,9 @@ static class Nat
 
 static class Atalho
 {
+    [ComImport, Guid("00021401-0000-0000-C000-000000000046")]
+    public class ShellLink { }
+
     [ComImport]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     [Guid("000214F9-0000-0000-C000-000000000046")]
