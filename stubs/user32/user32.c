@@ -77,32 +77,22 @@ static unsigned char *propriedade(Window h, const char *nome, Atom tipo, unsigne
 
 int SetProcessDPIAware(void) { return 1; }
 
-int EnumWindows(Enum f, intptr_t l)
+/* chama f para cada filho de pai (0: a raiz), fora da trava; o X lista de baixo para cima, o Windows de cima para baixo */
+static int filhos(Window pai, Enum f, intptr_t l)
 {
     if (!entrar()) return 0;
-    Window raiz, pai, *filhos = NULL; unsigned int n = 0;
-    XQueryTree(tela, DefaultRootWindow(tela), &raiz, &pai, &filhos, &n);
+    Window raiz, avo, *lista = NULL; unsigned int n = 0;
+    int ok = XQueryTree(tela, pai ? pai : DefaultRootWindow(tela), &raiz, &avo, &lista, &n) && errou == 0;
     Window *copia = malloc((n + 1) * sizeof(Window));
-    if (filhos) { memcpy(copia, filhos, n * sizeof(Window)); XFree(filhos); }
-    sair();
-    /* o X lista de baixo para cima; o Windows, de cima para baixo */
-    for (unsigned int i = n; i > 0; i--) if (!f((intptr_t)copia[i - 1], l)) break;
-    free(copia);
-    return 1;
-}
-
-int EnumChildWindows(intptr_t h, Enum f, intptr_t l)
-{
-    if (!entrar()) return 0;
-    Window raiz, pai, *filhos = NULL; unsigned int n = 0;
-    int ok = XQueryTree(tela, (Window)h, &raiz, &pai, &filhos, &n) && errou == 0;
-    Window *copia = malloc((n + 1) * sizeof(Window));
-    if (filhos) { memcpy(copia, filhos, n * sizeof(Window)); XFree(filhos); }
+    if (lista) { memcpy(copia, lista, n * sizeof(Window)); XFree(lista); }
     sair();
     for (unsigned int i = n; ok && i > 0; i--) if (!f((intptr_t)copia[i - 1], l)) break;
     free(copia);
     return ok;
 }
+
+int EnumWindows(Enum f, intptr_t l) { return filhos(0, f, l); }
+int EnumChildWindows(intptr_t h, Enum f, intptr_t l) { return h ? filhos((Window)h, f, l) : 0; }
 
 int IsWindow(intptr_t h)
 {
