@@ -90,16 +90,18 @@ internal static class Janelas
     {
         try
         {
-            var p = System.Diagnostics.Process.GetProcessById((int)pid);
-            try
+            using (var p = System.Diagnostics.Process.GetProcessById((int)pid))
             {
-                // MainModule can throw for processes of another bitness or higher privilege; the
-                // inner catch then falls back to ProcessName.
-                var d = p.MainModule.FileVersionInfo.FileDescription;
-                if (!string.IsNullOrWhiteSpace(d)) return d.Trim();
+                try
+                {
+                    // MainModule can throw for processes of another bitness or higher privilege; the
+                    // inner catch then falls back to ProcessName.
+                    var d = p.MainModule.FileVersionInfo.FileDescription;
+                    if (!string.IsNullOrWhiteSpace(d)) return d.Trim();
+                }
+                catch { }
+                return p.ProcessName;
             }
-            catch { }
-            return p.ProcessName;
         }
         catch { return "?"; }
     }

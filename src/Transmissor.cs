@@ -32,6 +32,9 @@ internal class Transmissor
 
     private static string ffmpeg;
 
+    // A parada espera a religada da vigilância que estiver no meio, para desligar o ffmpeg dela.
+    private readonly object troca = new object();
+
     public object Estado()
     {
         // Seconds on air are counted only while ligado; otherwise 0.
@@ -107,9 +110,10 @@ internal class Transmissor
                 { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
                 using (var p = Process.Start(ps))
                 {
-                    // stdout is read fully before stderr; a large stderr could fill its pipe while
-                    // stdout waits.
-                    string sai = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+                    // stderr is read on its own while stdout is read here, so neither pipe fills
+                    // up and leaves winget waiting.
+                    var erros = p.StandardError.ReadToEndAsync();
+                    string sai = p.StandardOutput.ReadToEnd() + erros.Result;
                     // Waits up to 15 minutes.
                     p.WaitForExit(900000);
                     // Output is collapsed to single spaces and cut to 300 characters for the log.
@@ -209,7 +213,7 @@ internal class Transmissor
     {
         // Logs only on the transition from on to off, so repeated calls stay quiet.
         bool foi = ligado;
-        ligado = false;
+        lock (troca) ligado = false;
         Desligar();
         if (foi) Programa.Log("transmissão parada");
     }
@@ -263,10 +267,14 @@ internal class Transmissor
                 Desligar();
                 Thread.Sleep(1500);
                 // Parar may have been called during the pause; without this check a stopped
-                // session would restart.
-                if (!ligado) return;
-                string e2 = Ligar(); aceito = DateTime.Now;
-                if (e2 != null) Programa.Log(e2);
+                // session would restart. The check and the start hold the same lock as Parar, so
+                // a stop that comes meanwhile waits and then takes down the new ffmpeg.
+                lock (troca)
+                {
+                    if (!ligado) return;
+                    string e2 = Ligar(); aceito = DateTime.Now;
+                    if (e2 != null) Programa.Log(e2);
+                }
             }
         }
     }

@@ -183,7 +183,7 @@ partial class SomDaJanela
                 // SRC_DEFAULT_QUALITY lets the engine convert to the fixed format below rather
                 // than requiring the mix format.
                 Ok(cli.Initialize(0 /*AUDCLNT_SHAREMODE_SHARED*/,
-                    0x00040000 /*LOOPBACK*/ | 0x80000000 /*AUTOCONVERTPCM*/ | 0x08000000 /*SRC_DEFAULT_QUALITY*/,
+                    0x00020000 /*LOOPBACK*/ | 0x00040000 /*EVENTCALLBACK*/ | 0x80000000 /*AUTOCONVERTPCM*/ | 0x08000000 /*SRC_DEFAULT_QUALITY*/,
                     2000000 /*0,2 s*/, 0, fmt, IntPtr.Zero), "Initialize");
                 Ok(cli.SetEventHandle(ev.SafeWaitHandle.DangerousGetHandle()), "SetEventHandle");
                 Guid gCap = typeof(IAudioCaptureClient).GUID;
