@@ -55,7 +55,7 @@ internal static class Programa
         }
         Log("==== abrindo " + VERSAO);
         Nat.SemEconomia(Process.GetCurrentProcess().Handle);
-        try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | (SecurityProtocolType)12288; } catch { try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; } catch { } }
+        try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; } catch { try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; } catch { } }
         try { string vel = Application.ExecutablePath + ".velho"; if (File.Exists(vel)) File.Delete(vel); } catch { }
 
         // Confere a versao la no site, em segundo plano: se for mais nova, a janela avisa e da um botao.
