@@ -161,7 +161,7 @@ partial class SomDaJanela
                     if (n > 0) { saida.Write(bloco, 0, n); saida.Flush(); if (fila.Tamanho() > 960 * FB * 15) fila.ManterSo(960 * FB); }
                 }
             }
-            catch (Exception e) { /* a escrita morreu — o som fica mudo, o vídeo segue */ }
+            catch (Exception) { /* a escrita morreu — o som fica mudo, o vídeo segue */ }
         }) { IsBackground = true };
         escritor.Start();
 
@@ -176,7 +176,7 @@ partial class SomDaJanela
                 Marshal.WriteInt16(fmt, 2, 2);                          // canais
                 Marshal.WriteInt32(fmt, 4, RATE);                       // samples/s
                 Marshal.WriteInt32(fmt, 8, RATE * FB);                  // bytes/s
-                Marshal.WriteInt16(fmt, 12, 8);                         // quadro
+                Marshal.WriteInt16(fmt, 12, FB);                        // quadro
                 Marshal.WriteInt16(fmt, 14, 32);                        // bits
                 Marshal.WriteInt16(fmt, 16, 0);                         // extensão
                 // Buffer duration is in 100-ns units, so 2000000 is 0.2 s. AUTOCONVERTPCM with
