@@ -42,7 +42,7 @@ internal static class Janelas
 
                 uint pid = Programa_Pid(h);
                 // Drops this program's own windows so it never offers to stream itself.
-                if (pid == (uint)meu) return true;
+                if (pid == meu) return true;
 
                 string app = NomeDoApp(pid);
                 if (app == "msedge" && titulo.StartsWith("Resenha"))           // a própria janela do Resenha
